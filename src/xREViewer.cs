@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Configuration;
 using System.Drawing.Drawing2D;
 using System.Drawing.Imaging;
 using System.IO;
@@ -56,7 +57,7 @@ public static class OnlineValidator
 
 			// .Result blocks the calling thread for up to the one-minute timeout. A timeout or
 			// network failure arrives as an exception and ends up in ErrorMessage.
-			HttpResponseMessage loResponse = loClient.PostAsync(API_URL, loForm).Result;
+			HttpResponseMessage loResponse = loClient.PostAsync(ConfigurationManager.AppSettings["OnlineValidatorUrl"] ?? API_URL, loForm).Result;
 			// Non-success statuses return without reading the body.
 			if (!loResponse.IsSuccessStatusCode)
 			{
@@ -798,7 +799,15 @@ public static class CenteredMessageBox
 		oHookProc = HookCallback;
 		// The hook covers only the current thread and must be set before MessageBox.Show, because
 		// the dialog is activated inside that call.
-		hHookHandle = SetWindowsHookEx(WH_CBT, oHookProc, IntPtr.Zero, GetCurrentThreadId());
+		try
+		{
+			hHookHandle = SetWindowsHookEx(WH_CBT, oHookProc, IntPtr.Zero, GetCurrentThreadId());
+		}
+		catch (Exception)
+		{
+			// Without user32/kernel32 (Mono) the box is shown uncentred.
+			hHookHandle = IntPtr.Zero;
+		}
 		try
 		{
 			return MessageBox.Show(oOwner, cText, cCaption, eButtons, eIcon);
