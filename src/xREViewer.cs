@@ -57,7 +57,7 @@ public static class OnlineValidator
 
 			// .Result blocks the calling thread for up to the one-minute timeout. A timeout or
 			// network failure arrives as an exception and ends up in ErrorMessage.
-			HttpResponseMessage loResponse = loClient.PostAsync(ConfigurationManager.AppSettings["OnlineValidatorUrl"] ?? API_URL, loForm).Result;
+			HttpResponseMessage loResponse = loClient.PostAsync(ServiceUrl(), loForm).Result;
 			// Non-success statuses return without reading the body.
 			if (!loResponse.IsSuccessStatusCode)
 			{
@@ -87,6 +87,16 @@ public static class OnlineValidator
 			loResult.ErrorMessage = loErr.Message;
 		}
 		return loResult;
+	}
+
+	/// <summary>
+	/// The appSettings key OnlineValidatorUrl of XReViewer.exe.config, read at each call; API_URL
+	/// without it.
+	/// </summary>
+	private static string ServiceUrl()
+	{
+		KeyValueConfigurationElement loSetting = ConfigurationManager.OpenExeConfiguration(typeof(OnlineValidator).Assembly.Location).AppSettings.Settings["OnlineValidatorUrl"];
+		return loSetting == null ? API_URL : loSetting.Value;
 	}
 
 	/// <summary>

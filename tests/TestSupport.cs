@@ -5,9 +5,6 @@ using System.Windows.Forms;
 using Xunit;
 using XReViewer;
 
-// The window tests share one display and the printer, so the tests run one at a time.
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
-
 namespace XReViewer.Tests
 {
     internal static class TestSupport
