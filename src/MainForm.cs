@@ -29,7 +29,7 @@ public class MainForm : Form
 {
 	private const string APP_TITLE = "xREViewer";
 	// Page images use 100 dpi, so one pixel is one hundredth of an inch, the unit of PageMetrics
-	// and of the printer, and fonts measure the same on screen and paper.
+	// and of a PrintDocument, and fonts measure the same on screen and paper.
 	private const float PAGE_DPI = 100f;
 	private const int PAGE_GAP = 12;
 

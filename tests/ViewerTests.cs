@@ -136,7 +136,7 @@ namespace XReViewer.Tests
         [Fact]
         public void Print_ToCupsPdf_HasAllPagesWithPageNumbers()
         {
-            string cOutDir = Path.Combine(Environment.GetEnvironmentVariable("HOME"), "PDF");
+            string cOutDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "PDF");
             Directory.CreateDirectory(cOutDir);
             HashSet<string> loBefore = new HashSet<string>(Directory.GetFiles(cOutDir, "*.pdf"));
             using (MainForm loForm = new MainForm(TestSupport.DataFile("ubl-invoice.xml")))
