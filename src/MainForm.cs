@@ -157,15 +157,10 @@ public class MainForm : Form
 		{
 			return;
 		}
-		List<Control> loOld = new List<Control>();
-		foreach (Control loControl in oPagePanel.Controls)
+		// Disposing a page box also takes it out of the panel.
+		while (oPagePanel.Controls.Count > 0)
 		{
-			loOld.Add(loControl);
-		}
-		oPagePanel.Controls.Clear();
-		foreach (Control loControl in loOld)
-		{
-			PictureBox loBox = (PictureBox)loControl;
+			PictureBox loBox = (PictureBox)oPagePanel.Controls[0];
 			loBox.Image.Dispose();
 			loBox.Dispose();
 		}
