@@ -280,9 +280,11 @@ public class MainForm : Form
 	{
 		// Mono's print surface places text in points but shapes in hundredths of an inch, and clips
 		// text in layout rectangles away. In points scaled to hundredths of an inch both agree.
+		// Mono hands every page the same Graphics, so the scale starts anew on each page.
 		if (Type.GetType("Mono.Runtime") != null)
 		{
 			e.Graphics.PageUnit = GraphicsUnit.Point;
+			e.Graphics.ResetTransform();
 			e.Graphics.ScaleTransform(0.72f, 0.72f);
 		}
 		// The layout is measured on the printer's own Graphics when the first page is printed.

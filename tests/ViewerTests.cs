@@ -5,6 +5,7 @@ using System.Drawing.Printing;
 using System.IO;
 using System.IO.Compression;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Windows.Forms;
 using Xunit;
@@ -160,6 +161,10 @@ namespace XReViewer.Tests
                 Assert.Equal(nPages, cText.Split('\f').Length - 1);
                 for (int n = 1; n <= nPages; n++)
                     Assert.Contains("Seite " + n + " von " + nPages, cText);
+                // Every page is printed at the size of the first: the footer stands at the same height.
+                MatchCollection loFooters = Regex.Matches(Run("pdftotext", "-bbox \"" + cPdf + "\" -"), "yMax=\"([0-9.]+)\">Seite<");
+                Assert.Equal(nPages, loFooters.Count);
+                foreach (Match loFooter in loFooters) Assert.Equal(loFooters[0].Groups[1].Value, loFooter.Groups[1].Value);
             }
         }
 
