@@ -255,7 +255,8 @@ namespace XReViewer
             if (oRow.Kind == RowKind.FieldRow)
             {
                 float nLabelW = LabelWidth(oMetrics.ContentWidth);
-                float nValueW = oMetrics.ContentWidth - nLabelW - 2f * ROW_PAD_H;
+                // The same text width as Measure and Draw: the value column less its padding.
+                float nValueW = oMetrics.ContentWidth - nLabelW - 3f * ROW_PAD_H;
                 float nLine = LineHeight(g, FontFieldValue());
                 // This is the tallest value one page can hold once the row's padding, the gap and
                 // a 6-unit reserve are taken off. Example: content height 700 leaves 681, which is
@@ -522,10 +523,16 @@ namespace XReViewer
                         oFore = Color.FromArgb(255, 30, 120, 60);
                     }
                     // The banner rectangle fills the whole measured height, including padding.
-                    g.FillRectangle(new SolidBrush(oBack), nX, nY, nWidth, nHeight);
-                    g.DrawRectangle(new Pen(oFore, 1f), nX, nY, nWidth, nHeight);
-                    g.DrawString(oRow.Caption, FontValidationStatus(), new SolidBrush(oFore),
+                    SolidBrush oBrBanner = new SolidBrush(oBack);
+                    Pen oPenBanner = new Pen(oFore, 1f);
+                    SolidBrush oBrFore = new SolidBrush(oFore);
+                    g.FillRectangle(oBrBanner, nX, nY, nWidth, nHeight);
+                    g.DrawRectangle(oPenBanner, nX, nY, nWidth, nHeight);
+                    g.DrawString(oRow.Caption, FontValidationStatus(), oBrFore,
                         new RectangleF(nX + 8f, nY + 5f, nWidth - 16f, nHeight - 10f));
+                    oBrBanner.Dispose();
+                    oPenBanner.Dispose();
+                    oBrFore.Dispose();
                     break;
                 case RowKind.FieldRow:
                     SolidBrush oBrBack;
@@ -555,6 +562,7 @@ namespace XReViewer
                     // text keep their colors.
                     g.DrawString(oRow.Label, FontFieldLabel(), oBrMuted, oRrLabel);
                     g.DrawString(oRow.Value, FontFieldValue(), oBrTitle, oRrValue);
+                    if (oBrBack != oBrZebra) { oBrBack.Dispose(); }
                     break;
                 case RowKind.NoteText:
                     g.DrawString(oRow.Caption, FontNote(), oBrTitle, new RectangleF(nX, nY, nWidth, nHeight));
@@ -664,6 +672,12 @@ namespace XReViewer
                     }
                     break;
             }
+            oBrTitle.Dispose();
+            oBrMuted.Dispose();
+            oBrBrand.Dispose();
+            oBrZebra.Dispose();
+            oBrHeadBack.Dispose();
+            oPenLine.Dispose();
         }
 
         // -------------------------------------------------------------- page chrome
@@ -694,6 +708,11 @@ namespace XReViewer
             // Divider sits just above the content area so the first data row never
             // overlaps it.
             g.DrawLine(oPenLine, oMetrics.MarginLeft, nY + oMetrics.HeaderHeight - 6f, oMetrics.PageWidth - oMetrics.MarginRight, nY + oMetrics.HeaderHeight - 6f);
+            oBrBrand.Dispose();
+            oBrText.Dispose();
+            oBrMuted.Dispose();
+            oPenLine.Dispose();
+            oRight.Dispose();
         }
 
         public static void DrawFooter(Graphics g, PageMetrics oMetrics, Invoice oInv, int nPageNo, int nPageCount)
@@ -709,6 +728,9 @@ namespace XReViewer
             // Page numbers are drawn as given. nPageCount has to be known before any page is
             // drawn.
             g.DrawString("Seite " + nPageNo.ToString() + " von " + nPageCount.ToString(), FontFooter(), oBrMuted, new RectangleF(oMetrics.MarginLeft, nY + 8f, oMetrics.ContentWidth, 12f), oRight);
+            oBrMuted.Dispose();
+            oPenLine.Dispose();
+            oRight.Dispose();
         }
 
         // ---------------------------------------------- pagination -----
@@ -761,7 +783,7 @@ namespace XReViewer
             g.SmoothingMode = SmoothingMode.AntiAlias;
             g.TextRenderingHint = System.Drawing.Text.TextRenderingHint.ClearTypeGridFit;
             // White page background.
-            g.FillRectangle(new SolidBrush(Color.White), 0f, 0f, oMetrics.PageWidth, oMetrics.PageHeight);
+            g.FillRectangle(Brushes.White, 0f, 0f, oMetrics.PageWidth, oMetrics.PageHeight);
             // Header and footer are drawn on top of the white fill but independently of the rows,
             // so every page gets them.
             DrawHeader(g, oMetrics, oInv);

@@ -42,6 +42,8 @@ namespace XReViewer
         public static Invoice ParseFile(string cPath)
         {
             XmlDocument loDoc = new XmlDocument();
+            // Invoices may come out of untrusted PDFs: no external entity or DTD is fetched.
+            loDoc.XmlResolver = null;
             loDoc.Load(cPath);
             InvoiceSourceFormat eFormat = FormatOf(loDoc);
             if (eFormat == InvoiceSourceFormat.Unknown) return null;

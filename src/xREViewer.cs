@@ -42,22 +42,25 @@ public static class OnlineValidator
 	public static OnlineRunResult Validate(string cXmlFile)
 	{
 		OnlineRunResult loResult = new OnlineRunResult();
+		HttpClient loClient = null;
+		MultipartFormDataContent loForm = null;
+		HttpResponseMessage loResponse = null;
 		try
 		{
-			HttpClient loClient = new HttpClient();
+			loClient = new HttpClient();
 			loClient.Timeout = new TimeSpan(0, 1, 0);
 
 			byte[] laContent = File.ReadAllBytes(cXmlFile);
 			ByteArrayContent loContent = new ByteArrayContent(laContent);
 			loContent.Headers.ContentType = new MediaTypeHeaderValue("application/xml");
 
-			MultipartFormDataContent loForm = new MultipartFormDataContent();
+			loForm = new MultipartFormDataContent();
 			// The part name "erechnung" and the file name are what the service receives.
 			loForm.Add(loContent, "erechnung", Path.GetFileName(cXmlFile));
 
 			// .Result blocks the calling thread for up to the one-minute timeout. A timeout or
 			// network failure arrives as an exception and ends up in ErrorMessage.
-			HttpResponseMessage loResponse = loClient.PostAsync(ServiceUrl(), loForm).Result;
+			loResponse = loClient.PostAsync(ServiceUrl(), loForm).Result;
 			// Non-success statuses return without reading the body.
 			if (!loResponse.IsSuccessStatusCode)
 			{
@@ -85,6 +88,14 @@ public static class OnlineValidator
 		{
 			loResult.Success = false;
 			loResult.ErrorMessage = loErr.Message;
+		}
+		finally
+		{
+			// The response, the form with the file content, and the client are released on every
+			// path.
+			if (loResponse != null) { loResponse.Dispose(); }
+			if (loForm != null) { loForm.Dispose(); }
+			if (loClient != null) { loClient.Dispose(); }
 		}
 		return loResult;
 	}
@@ -681,6 +692,8 @@ public static class PdfXmlExtractor
 		try
 		{
 			XmlDocument loDoc = new XmlDocument();
+			// The XML comes from an untrusted PDF: no external entity or DTD is fetched.
+			loDoc.XmlResolver = null;
 			MemoryStream loStream = new MemoryStream(aBytes);
 			try
 			{
