@@ -370,9 +370,8 @@ namespace XReViewer
                     SizeF oSub = g.MeasureString(oRow.Caption, FontSubTitle(), (int)nWidth);
                     return oSub.Height + 4f;
                 case RowKind.ValidationStatus:
-                    SizeF oVal = g.MeasureString(oRow.Caption, FontValidationStatus(), (int)(nWidth - 16f));
-                    // The width minus 16 matches the 8-unit inset on each side in Draw. The
-                    // padding matches the 5-unit top inset there.
+                    SizeF oVal = g.MeasureString(oRow.Caption, FontValidationStatus(), (int)(nWidth - 2f * ROW_PAD_H));
+                    // The width and the padding match the insets in Draw.
                     return oVal.Height + 2f * ROW_PAD_V + 6f;
                 case RowKind.FieldRow:
                     float nLabelW = LabelWidth(nWidth);
@@ -441,7 +440,7 @@ namespace XReViewer
                 case RowKind.CompactPosHeader:
                 case RowKind.CompactPosRow:
                     float[] aCompColW = CompactPosColWidths(nWidth);
-                    float nHCompH = 0f;
+                    float nCompTextH = 0f;
                     // Same font choice as in Draw — must agree so Measure and
                     // Draw stay in sync.
                     Font oCompHeadFont;
@@ -470,9 +469,9 @@ namespace XReViewer
                             oF = oCompCellFont;
                         }
                         SizeF oSzC = g.MeasureString(oRow.Cells[i], oF, (int)(aCompColW[i] - 2f * ROW_PAD_H));
-                        if (oSzC.Height > nHCompH) { nHCompH = oSzC.Height; }
+                        if (oSzC.Height > nCompTextH) { nCompTextH = oSzC.Height; }
                     }
-                    float nCompRowH = nHCompH + 2f * ROW_PAD_V;
+                    float nCompRowH = nCompTextH + 2f * ROW_PAD_V;
                     if (nCompRowH < ROW_MIN_H) { nCompRowH = ROW_MIN_H; }
                     return nCompRowH;
                 default:
@@ -485,24 +484,24 @@ namespace XReViewer
 
         public static void Draw(Graphics g, Row oRow, float nX, float nY, float nWidth, float nHeight)
         {
-            SolidBrush oBrTitle = new SolidBrush(Theme.ColorText);
+            SolidBrush oBrText = new SolidBrush(Theme.ColorText);
             SolidBrush oBrMuted = new SolidBrush(Theme.ColorMuted);
             SolidBrush oBrBrand = new SolidBrush(Theme.ColorBrand);
-            SolidBrush oBrZebra = new SolidBrush(Theme.ColorFieldBack);
+            SolidBrush oBrFieldBack = new SolidBrush(Theme.ColorFieldBack);
             SolidBrush oBrHeadBack = new SolidBrush(Theme.ColorTableHead);
             Pen oPenLine = new Pen(Theme.ColorLine, 0.75f);
 
             switch (oRow.Kind)
             {
                 case RowKind.MainTitle:
-                    g.DrawString(oRow.Caption, FontMainTitle(), oBrTitle, new RectangleF(nX, nY, nWidth, nHeight));
+                    g.DrawString(oRow.Caption, FontMainTitle(), oBrText, new RectangleF(nX, nY, nWidth, nHeight));
                     break;
                 case RowKind.SectionTitle:
                     g.DrawString(oRow.Caption, FontSectionTitle(), oBrBrand, new RectangleF(nX, nY, nWidth, nHeight));
                     g.DrawLine(oPenLine, nX, nY + nHeight - 2f, nX + nWidth, nY + nHeight - 2f);
                     break;
                 case RowKind.SubTitle:
-                    g.DrawString(oRow.Caption, FontSubTitle(), oBrTitle, new RectangleF(nX, nY, nWidth, nHeight));
+                    g.DrawString(oRow.Caption, FontSubTitle(), oBrText, new RectangleF(nX, nY, nWidth, nHeight));
                     break;
                 case RowKind.ValidationStatus:
                     Color oBack, oFore;
@@ -529,7 +528,7 @@ namespace XReViewer
                     g.FillRectangle(oBrBanner, nX, nY, nWidth, nHeight);
                     g.DrawRectangle(oPenBanner, nX, nY, nWidth, nHeight);
                     g.DrawString(oRow.Caption, FontValidationStatus(), oBrFore,
-                        new RectangleF(nX + 8f, nY + 5f, nWidth - 16f, nHeight - 10f));
+                        new RectangleF(nX + ROW_PAD_H, nY + ROW_PAD_V, nWidth - 2f * ROW_PAD_H, nHeight - 2f * ROW_PAD_V));
                     oBrBanner.Dispose();
                     oPenBanner.Dispose();
                     oBrFore.Dispose();
@@ -547,7 +546,7 @@ namespace XReViewer
                     else
                     {
                         // Rows without severity 1 or 2 use the regular field background.
-                        oBrBack = oBrZebra;
+                        oBrBack = oBrFieldBack;
                     }
                     float nLabelW = LabelWidth(nWidth);
                     float nValueW = nWidth - nLabelW - ROW_PAD_H;
@@ -561,11 +560,11 @@ namespace XReViewer
                     // Severity only changes the value background; label and value
                     // text keep their colors.
                     g.DrawString(oRow.Label, FontFieldLabel(), oBrMuted, oRrLabel);
-                    g.DrawString(oRow.Value, FontFieldValue(), oBrTitle, oRrValue);
-                    if (oBrBack != oBrZebra) { oBrBack.Dispose(); }
+                    g.DrawString(oRow.Value, FontFieldValue(), oBrText, oRrValue);
+                    if (oBrBack != oBrFieldBack) { oBrBack.Dispose(); }
                     break;
                 case RowKind.NoteText:
-                    g.DrawString(oRow.Caption, FontNote(), oBrTitle, new RectangleF(nX, nY, nWidth, nHeight));
+                    g.DrawString(oRow.Caption, FontNote(), oBrText, new RectangleF(nX, nY, nWidth, nHeight));
                     break;
                 case RowKind.Divider:
                     g.DrawLine(oPenLine, nX, nY + nHeight / 2f, nX + nWidth, nY + nHeight / 2f);
@@ -591,24 +590,21 @@ namespace XReViewer
                             g.DrawLine(oPenLine, nVx, nY, nVx, nY + nHeight);
                         }
                         Font oCellFont;
-                        SolidBrush oCellBrush;
                         if (oRow.Kind == RowKind.TableHeader)
                         {
                             oCellFont = FontTableHeader();
-                            oCellBrush = oBrTitle;
                         }
                         else
                         {
                             oCellFont = FontTableCell();
-                            oCellBrush = oBrTitle;
                         }
-                        g.DrawString(oRow.Cells[i], oCellFont, oCellBrush,
+                        g.DrawString(oRow.Cells[i], oCellFont, oBrText,
                             new RectangleF(nVx + ROW_PAD_H, nY + ROW_PAD_V, aColW[i] - 2f * ROW_PAD_H, nHeight - 2f * ROW_PAD_V));
                         nVx += aColW[i];
                     }
                     break;
                 case RowKind.PlainLines:
-                    g.DrawString(oRow.Caption, FontPlainLines(), oBrTitle, new RectangleF(nX, nY, nWidth, nHeight));
+                    g.DrawString(oRow.Caption, FontPlainLines(), oBrText, new RectangleF(nX, nY, nWidth, nHeight));
                     break;
                 case RowKind.TwoColumnAddress:
                     // Same two-column layout as Measure.
@@ -620,11 +616,11 @@ namespace XReViewer
                         // The text starts at a fixed offset of 15 below the heading, which assumes
                         // a one-line heading. Measure instead uses the heading's measured height
                         // plus 3.
-                        g.DrawString(oRow.Cells[1], FontFieldValue(), oBrTitle,
+                        g.DrawString(oRow.Cells[1], FontFieldValue(), oBrText,
                             new RectangleF(nX, nY + 15f, nColW, nHeight - 15f));
                         g.DrawString(oRow.Cells[2], FontTwoColHead(), oBrBrand,
                             new RectangleF(nX + nColW + nGap, nY, nColW, 16f));
-                        g.DrawString(oRow.Cells[3], FontFieldValue(), oBrTitle,
+                        g.DrawString(oRow.Cells[3], FontFieldValue(), oBrText,
                             new RectangleF(nX + nColW + nGap, nY + 15f, nColW, nHeight - 15f));
                     }
                     break;
@@ -666,16 +662,16 @@ namespace XReViewer
                         {
                             oF = oDrawCompCell;
                         }
-                        g.DrawString(oRow.Cells[i], oF, oBrTitle,
+                        g.DrawString(oRow.Cells[i], oF, oBrText,
                             new RectangleF(nCompVx + ROW_PAD_H, nY + ROW_PAD_V, aCompColW[i] - 2f * ROW_PAD_H, nHeight - 2f * ROW_PAD_V));
                         nCompVx += aCompColW[i];
                     }
                     break;
             }
-            oBrTitle.Dispose();
+            oBrText.Dispose();
             oBrMuted.Dispose();
             oBrBrand.Dispose();
-            oBrZebra.Dispose();
+            oBrFieldBack.Dispose();
             oBrHeadBack.Dispose();
             oPenLine.Dispose();
         }
@@ -748,21 +744,21 @@ namespace XReViewer
             for (int i = 0; i <= oRows.Count - 1; i++)
             {
                 float nH = Measure(g, oRows[i], oMetrics.ContentWidth);
-                float nTitleW;
+                float nNextRowH;
                 // A section or subtitle also reserves the height of the row after it, so a title
                 // is never left alone at the bottom of a page. Example: cap 700, 650 used, title
                 // 20 and next row 40, giving 710, so the title moves to the next page.
                 if ((oRows[i].Kind == RowKind.SectionTitle || oRows[i].Kind == RowKind.SubTitle) && i < oRows.Count - 1)
                 {
-                    nTitleW = Measure(g, oRows[i + 1], oMetrics.ContentWidth);
+                    nNextRowH = Measure(g, oRows[i + 1], oMetrics.ContentWidth);
                 }
                 else
                 {
-                    nTitleW = 0f;
+                    nNextRowH = 0f;
                 }
                 // A break happens only when the page already has content. A single oversized row
                 // is placed on a fresh page instead of creating empty pages.
-                if (nUsed > 0f && nUsed + nH + nTitleW > nCap)
+                if (nUsed > 0f && nUsed + nH + nNextRowH > nCap)
                 {
                     oOut.Add(i);
                     nUsed = 0f;
