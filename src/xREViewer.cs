@@ -1,23 +1,15 @@
 using System;
 using System.Collections.Generic;
 using System.Configuration;
-using System.Drawing.Drawing2D;
-using System.Drawing.Imaging;
 using System.IO;
 using System.IO.Compression;
 using System.Net;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Runtime.InteropServices;
-using System.Security.Cryptography;
 using System.Text;
-using System.Threading;
 using System.Windows.Forms;
 using System.Xml;
-using System.Xml.Xsl;
-using System.Xml.Serialization;
-using System.Xml.Schema;
-using System.Xml.XPath;
 using System.Web.Script.Serialization;
 
 namespace XReViewer
@@ -164,13 +156,13 @@ public static class OutlookDragHelper
 	/// <param name="hMem">Handle to the global memory object to be locked.</param>
 	/// <returns>Returns a pointer to the data.</returns>
 	[DllImport("kernel32.dll")]
-	public static extern System.IntPtr GlobalLock(System.IntPtr hMem);
+	public static extern IntPtr GlobalLock(IntPtr hMem);
 
 	/// <summary>Decrements the lock count associated with a memory object that was allocated with GMEM_MOVEABLE.</summary>
 	/// <param name="hMem">Handle to the global memory object.</param>
 	/// <returns>To retrieve extended error information, call GetLastError.</returns>
 	[DllImport("kernel32.dll")]
-	public static extern bool GlobalUnlock(System.IntPtr hMem);
+	public static extern bool GlobalUnlock(IntPtr hMem);
 
 	/// <summary>Frees an STGMEDIUM.</summary>
 	/// <param name="pMedium">The STGMEDIUM to be freed.</param>
@@ -197,7 +189,7 @@ public static class OutlookDragHelper
 
 	public static string[] ExtractAttachments(System.Windows.Forms.IDataObject oData)
 	{
-		List<string> myFiles = new List<string>();
+		List<string> loFiles = new List<string>();
 		System.Runtime.InteropServices.ComTypes.IDataObject loComData;
 
 		try
@@ -208,18 +200,18 @@ public static class OutlookDragHelper
 		}
 		catch
 		{
-			return myFiles.ToArray();
+			return loFiles.ToArray();
 		}
 		if (loComData == null)
 		{
-			return myFiles.ToArray();
+			return loFiles.ToArray();
 		}
 
 		string[] laNames;
 		int nCount = ReadFileNames(loComData, out laNames);
 		if (nCount <= 0)
 		{
-			return myFiles.ToArray();
+			return loFiles.ToArray();
 		}
 
 		// Files that fail to extract are skipped, so the result can be shorter than nCount. It
@@ -229,21 +221,21 @@ public static class OutlookDragHelper
 			string cTemp = ExtractOneFile(loComData, i, laNames[i]);
 			if (!string.IsNullOrEmpty(cTemp))
 			{
-				myFiles.Add(cTemp);
+				loFiles.Add(cTemp);
 			}
 		}
-		return myFiles.ToArray();
+		return loFiles.ToArray();
 	}
 
 	private static int ReadFileNames(System.Runtime.InteropServices.ComTypes.IDataObject oComData, out string[] aNames)
 	{
 		aNames = null;
 
-		int nFormatId = System.Windows.Forms.DataFormats.GetFormat("FileGroupDescriptorW").Id;
+		int nFormatId = DataFormats.GetFormat("FileGroupDescriptorW").Id;
 
 		System.Runtime.InteropServices.ComTypes.FORMATETC loFormat;
 		loFormat.cfFormat = (short)nFormatId;
-		loFormat.ptd = System.IntPtr.Zero;
+		loFormat.ptd = IntPtr.Zero;
 		loFormat.dwAspect = System.Runtime.InteropServices.ComTypes.DVASPECT.DVASPECT_CONTENT;
 		// Here -1 asks for the whole descriptor block, while ExtractOneFile passes an index to
 		// select one file's contents.
@@ -260,12 +252,12 @@ public static class OutlookDragHelper
 			return 0;
 		}
 
-		System.IntPtr lpBytes = System.IntPtr.Zero;
+		IntPtr lpBytes = IntPtr.Zero;
 		int nCount = 0;
 		try
 		{
 			lpBytes = GlobalLock(loMedium.unionmember);
-			if (lpBytes == System.IntPtr.Zero)
+			if (lpBytes == IntPtr.Zero)
 			{
 				return 0;
 			}
@@ -294,7 +286,7 @@ public static class OutlookDragHelper
 		{
 			// The unlock runs only after a successful lock. The medium is released on every path,
 			// early returns included.
-			if (lpBytes != System.IntPtr.Zero)
+			if (lpBytes != IntPtr.Zero)
 			{
 				GlobalUnlock(loMedium.unionmember);
 			}
@@ -310,11 +302,11 @@ public static class OutlookDragHelper
 
 	private static string ExtractOneFile(System.Runtime.InteropServices.ComTypes.IDataObject oComData, int nIndex, string cFileName)
 	{
-		int nFormatId = System.Windows.Forms.DataFormats.GetFormat("FileContents").Id;
+		int nFormatId = DataFormats.GetFormat("FileContents").Id;
 
 		System.Runtime.InteropServices.ComTypes.FORMATETC loFormat;
 		loFormat.cfFormat = (short)nFormatId;
-		loFormat.ptd = System.IntPtr.Zero;
+		loFormat.ptd = IntPtr.Zero;
 		loFormat.dwAspect = System.Runtime.InteropServices.ComTypes.DVASPECT.DVASPECT_CONTENT;
 		loFormat.lindex = nIndex;
 		loFormat.tymed = System.Runtime.InteropServices.ComTypes.TYMED.TYMED_ISTREAM;
@@ -332,15 +324,15 @@ public static class OutlookDragHelper
 		try
 		{
 			// Only an IStream medium is handled, and any other storage type yields "".
-			if (loMedium.tymed != System.Runtime.InteropServices.ComTypes.TYMED.TYMED_ISTREAM || loMedium.unionmember == System.IntPtr.Zero)
+			if (loMedium.tymed != System.Runtime.InteropServices.ComTypes.TYMED.TYMED_ISTREAM || loMedium.unionmember == IntPtr.Zero)
 			{
 				return "";
 			}
 
-			System.Runtime.InteropServices.ComTypes.IStream loStream = (System.Runtime.InteropServices.ComTypes.IStream)System.Runtime.InteropServices.Marshal.GetObjectForIUnknown(loMedium.unionmember);
+			System.Runtime.InteropServices.ComTypes.IStream loStream = (System.Runtime.InteropServices.ComTypes.IStream)Marshal.GetObjectForIUnknown(loMedium.unionmember);
 
 			// The GUID keeps attachments with the same name from overwriting each other.
-			string cTempFile = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "xREViewer_Outlook_" + Guid.NewGuid().ToString("N") + "_" + SafeFileName(cFileName));
+			string cTempFile = Path.Combine(Path.GetTempPath(), "xREViewer_Outlook_" + Guid.NewGuid().ToString("N") + "_" + SafeFileName(cFileName));
 			if (SaveStreamToFile(loStream, cTempFile))
 			{
 				return cTempFile;
@@ -365,13 +357,13 @@ public static class OutlookDragHelper
 
 	private static bool SaveStreamToFile(System.Runtime.InteropServices.ComTypes.IStream oStream, string cTempFile)
 	{
-		FileStream loFileStream = new System.IO.FileStream(cTempFile, System.IO.FileMode.Create, System.IO.FileAccess.Write);
+		FileStream loFileStream = new FileStream(cTempFile, FileMode.Create, FileAccess.Write);
 		bool lbSuccess = false;
 
 		try
 		{
 			byte[] laBuffer = new byte[READ_CHUNK_SIZE];
-			IntPtr lpBytesRead = System.Runtime.InteropServices.Marshal.AllocHGlobal(4);
+			IntPtr lpBytesRead = Marshal.AllocHGlobal(4);
 			try
 			{
 				bool lbEof = false;
@@ -380,9 +372,9 @@ public static class OutlookDragHelper
 					// The count is zeroed before each Read so that a call that reports nothing
 					// reads as 0 and ends the loop. A read shorter than the buffer also counts as
 					// the end.
-					System.Runtime.InteropServices.Marshal.WriteInt32(lpBytesRead, 0);
+					Marshal.WriteInt32(lpBytesRead, 0);
 					oStream.Read(laBuffer, laBuffer.Length, lpBytesRead);
-					int nBytesRead = System.Runtime.InteropServices.Marshal.ReadInt32(lpBytesRead);
+					int nBytesRead = Marshal.ReadInt32(lpBytesRead);
 					if (nBytesRead <= 0)
 					{
 						lbEof = true;
@@ -400,7 +392,7 @@ public static class OutlookDragHelper
 			}
 			finally
 			{
-				System.Runtime.InteropServices.Marshal.FreeHGlobal(lpBytesRead);
+				Marshal.FreeHGlobal(lpBytesRead);
 			}
 		}
 		catch
@@ -426,7 +418,7 @@ public static class OutlookDragHelper
 			return "anhang.xml";
 		}
 		string cResult = cName;
-		char[] laInvalid = System.IO.Path.GetInvalidFileNameChars();
+		char[] laInvalid = Path.GetInvalidFileNameChars();
 		foreach (char lcInvalidChar in laInvalid)
 		{
 			cResult = cResult.Replace(lcInvalidChar, '_');
@@ -454,14 +446,14 @@ public static class PdfXmlExtractor
 		byte[] laBytes;
 		try
 		{
-			laBytes = System.IO.File.ReadAllBytes(cPdfPath);
+			laBytes = File.ReadAllBytes(cPdfPath);
 		}
 		catch
 		{
 			return "";
 		}
 
-		byte[] laNeedle = System.Text.Encoding.ASCII.GetBytes("/EmbeddedFile");
+		byte[] laNeedle = Encoding.ASCII.GetBytes("/EmbeddedFile");
 		int nSearchAt = 0;
 
 		while (true)
@@ -505,7 +497,7 @@ public static class PdfXmlExtractor
 	private static byte[] TryExtractCandidate(byte[] aBytes, int nMarkerPos)
 	{
 		// Object-Start (obj) vor dem Marker, d.h. rueckwaerts suchen
-		int nObjStart = FindBytesBackward(aBytes, System.Text.Encoding.ASCII.GetBytes("obj"), nMarkerPos, SEARCH_WINDOW);
+		int nObjStart = FindBytesBackward(aBytes, Encoding.ASCII.GetBytes("obj"), nMarkerPos, SEARCH_WINDOW);
 		if (nObjStart < 0)
 		{
 			// With no "obj" within the window, the text starts 20000 bytes before the marker,
@@ -519,7 +511,7 @@ public static class PdfXmlExtractor
 		}
 
 		// "stream" nach dem Marker
-		int nStreamTag = FindBytes(aBytes, System.Text.Encoding.ASCII.GetBytes("stream"), nMarkerPos);
+		int nStreamTag = FindBytes(aBytes, Encoding.ASCII.GetBytes("stream"), nMarkerPos);
 		// A "stream" more than 20000 bytes past the marker is not treated as belonging to this
 		// object.
 		if (nStreamTag < 0 || (nStreamTag - nMarkerPos) > SEARCH_WINDOW)
@@ -529,7 +521,7 @@ public static class PdfXmlExtractor
 
 		// ISO-8859-1 maps each byte to exactly one char, so string positions match byte offsets.
 		// FlateDecode is detected anywhere between "obj" and "stream".
-		string cDictText = System.Text.Encoding.GetEncoding("ISO-8859-1").GetString(aBytes, nObjStart, nStreamTag - nObjStart);
+		string cDictText = Encoding.GetEncoding("ISO-8859-1").GetString(aBytes, nObjStart, nStreamTag - nObjStart);
 		bool lbFlate = cDictText.IndexOf("FlateDecode") >= 0;
 
 		// Stream-Daten beginnen nach "\r\n" oder "\n"
@@ -557,7 +549,7 @@ public static class PdfXmlExtractor
 		else
 		{
 			// Laenge unbekannt oder nur indirekte Referenz: bis "endstream" suchen
-			int nEnd = FindBytes(aBytes, System.Text.Encoding.ASCII.GetBytes("endstream"), nDataStart);
+			int nEnd = FindBytes(aBytes, Encoding.ASCII.GetBytes("endstream"), nDataStart);
 			if (nEnd < 0)
 			{
 				return null;
@@ -646,10 +638,10 @@ public static class PdfXmlExtractor
 	{
 		// DeflateStream reads raw deflate only, so a zlib header has to be skipped. The second
 		// attempt covers data that has no such header.
-		byte[] oTemp = TryInflateFrom(aRaw, 2);
-		if (oTemp != null)
+		byte[] laInflated = TryInflateFrom(aRaw, 2);
+		if (laInflated != null)
 		{
-			return oTemp;
+			return laInflated;
 		}
 		return TryInflateFrom(aRaw, 0);
 	}
@@ -714,7 +706,7 @@ public static class PdfXmlExtractor
 	private static string SaveToTempFile(byte[] aXml)
 	{
 		string cTempFile = Path.Combine(Path.GetTempPath(), "xREViewer_PDF_" + Guid.NewGuid().ToString("N") + ".xml");
-		System.IO.File.WriteAllBytes(cTempFile, aXml);
+		File.WriteAllBytes(cTempFile, aXml);
 		return cTempFile;
 	}
 
