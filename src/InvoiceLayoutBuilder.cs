@@ -627,10 +627,10 @@ namespace XReViewer
             {
                 if (!ac.IsCharge)
                 {
-                    decimal d2;
+                    decimal amount;
                     if (decimal.TryParse(ac.Amount, NumberStyles.Any,
-                            CultureInfo.InvariantCulture, out d2))
-                        totDiscount += d2;
+                            CultureInfo.InvariantCulture, out amount))
+                        totDiscount += amount;
                 }
             }
             // A zero total leaves the discount cell blank, both when the line has no allowances
